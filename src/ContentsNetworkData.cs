@@ -1,0 +1,7 @@
+/// <summary>
+/// Receiver that is handed contents text as a single string.
+/// </summary>
+public interface ContentsNetworkData
+{
+    void SetContentsString(string contents);
+}
