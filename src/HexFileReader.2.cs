@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
 
-public static class HexFileReader
+public static partial class HexFileReader
 {
     /// <summary>
     /// hex 인코딩을 다시 복원시킨다.
@@ -46,77 +46,5 @@ public static class HexFileReader
             return;
 
         action(abFileList);
-    }
-
-    public static void ReadFile2List(string path, Action<Dictionary<string, string>> action)
-    {
-        if (action == null)
-            return;
-
-        string hex = ReadHex(path);
-        if (string.IsNullOrEmpty(hex))
-            return;
-
-        Dictionary<string, string> fileList = Deserialize<Dictionary<string, string>>(HexToBytes(hex));
-        if (fileList == null)
-            return;
-
-        action(fileList);
-    }
-
-    // =========================
-    // 내부 유틸
-    // =========================
-
-    private static string ReadHex(string path)
-    {
-        if (string.IsNullOrEmpty(path) || !File.Exists(path))
-            return null;
-
-        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-        {
-            byte[] bytes = new byte[fs.Length];
-            int read = fs.Read(bytes, 0, bytes.Length);
-            return Encoding.UTF8.GetString(bytes, 0, read);
-        }
-    }
-
-    private static byte[] HexToBytes(string hex)
-    {
-        if (string.IsNullOrEmpty(hex))
-            return new byte[0];
-
-        int length = hex.Length / 2;
-        byte[] bytes = new byte[length];
-
-        for (int i = 0; i < length; i++)
-        {
-            bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-        }
-
-        return bytes;
-    }
-
-    private static T Deserialize<T>(byte[] data) where T : class
-    {
-        if (data == null || data.Length == 0)
-            return null;
-
-        try
-        {
-            using (MemoryStream ms = new MemoryStream(data))
-            {
-                DataContractSerializer dcs = new DataContractSerializer(typeof(T));
-                using (XmlDictionaryReader reader =
-                    XmlDictionaryReader.CreateBinaryReader(ms, XmlDictionaryReaderQuotas.Max))
-                {
-                    return dcs.ReadObject(reader) as T;
-                }
-            }
-        }
-        catch
-        {
-            return null;
-        }
     }
 }

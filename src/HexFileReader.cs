@@ -8,7 +8,7 @@ using System.Text;
 /// <summary>
 /// HEX 文件读取器 - 读取并解析 .patch HEX 文件
 /// </summary>
-public static class HexFileReader
+public static partial class HexFileReader
 {
     /// <summary>
     /// 从 HEX 文件读取补丁字典

@@ -148,14 +148,21 @@ namespace Patch
 
         protected override void OnExit(ExitEventArgs e)
         {
+            ReleaseSingleInstanceLock();
+            base.OnExit(e);
+        }
+
+        /// <summary>
+        /// 런처 자가 업데이트 중, 새 런처가 뜰 수 있도록 단일 실행 뮤텍스를 먼저 놓는다.
+        /// </summary>
+        public static void ReleaseSingleInstanceLock()
+        {
             if (_singleInstanceMutex != null)
             {
                 _singleInstanceMutex.ReleaseMutex();
                 _singleInstanceMutex.Dispose();
                 _singleInstanceMutex = null;
             }
-
-            base.OnExit(e);
         }
 
         private void ExtractEmbeddedNativeDll(string dllName, string resourceFolder, string outputSubFolder)

@@ -4,7 +4,7 @@ namespace Patch.Models
     /// Paths, keys and addresses needed to show the launcher and start the game. No property is
     /// checked or given a default, so each stays null until it is assigned.
     /// </summary>
-    public class GameResourceInfo
+    public partial class GameResourceInfo
     {
         /// <summary>
         /// 게임클라이언트 실행 파일

@@ -1,9 +1,0 @@
-namespace FreeStyleLauncher.Properties
-{
-    static class AssemblyInfo
-    {
-        public const string BaseTitle = "FreeStyleLauncher";
-        public const string LauncherType = "";
-        public const string IsDev = "";
-    }
-}
