@@ -487,6 +487,22 @@ internal class StepManager
         MainWindow.SetGameUI();
     }
 
+    public void ChangeGameType(Patch.GameResourceManager.GameType gameType)
+    {
+        // 현재 에디션을 다시 고르면 상태를 유지한다.
+        if (_gameResourceManager.CurrentGameType == gameType) return;
+
+        // 에디션별 상태를 비워, 다음 StartFileCheck 가 새 에디션의 버전 확인부터 시작하게 한다.
+        PatchDic.Clear();
+        _patchManifest = null;
+        deltaPatchPath = string.Empty;
+        IsSkipCheckHex = false;
+        CurStep = Step.STEP_NONE;
+
+        _gameResourceManager.SetGameType(gameType);
+        SetGameInfo();
+    }
+
     void TryLoadLocalServerList()
     {
         try
@@ -1100,6 +1116,7 @@ internal class StepManager
     private static void LogUpdateSuccess(string version, string newVersion, string launcherPath, string backupPath, int waited)
     {
         bool matched = string.Equals(version, newVersion, System.StringComparison.OrdinalIgnoreCase);
+        Logger.LogFile($"[LauncherUpdate] SUCCESS after {waited}ms: version='{version}', expected='{newVersion}', matched={matched}, target='{launcherPath}', backup='{backupPath}'", Logger.LogLevel.Info);
     }
 
     private static long GetFileLength(string filePath)

@@ -513,6 +513,18 @@ namespace Patch
             Close();
         }
 
+        private void Button_Click_GameSelect(object sender, RoutedEventArgs e)
+        {
+            var dialog = new SiteChoiceWindow { Owner = this };
+            dialog.ShowDialog();
+
+            // Cancel 은 아무것도 바꾸지 않는다.
+            if (dialog.Result == SiteChoiceWindow.SiteChoice.Reboot)
+                StepManager.Instance.ChangeGameType(GameResourceManager.GameType.FSRE);
+            else if (dialog.Result == SiteChoiceWindow.SiteChoice.FreeStyle)
+                StepManager.Instance.ChangeGameType(GameResourceManager.GameType.FS1);
+        }
+
         private void Button_Click_Mini(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
