@@ -135,6 +135,9 @@ namespace Patch
                 return;
             }
 
+            // 자가 업데이트가 남긴 이전 런처(.old*)를 지운다.
+            LauncherSelfUpdate.CleanupBackups();
+
             // 다운로드 실패 방지
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
