@@ -1,9 +1,10 @@
 // 대역(stand-in): 패치 CDN. 회사의 CDN 은 구할 수 없으므로, 이 생성기가 sample/<FixDate>/ 의
 // 게임 파일로 CDN 과 같은 모양의 폴더를 만들고, python3 -m http.server 가 그 폴더를 서비스한다.
-//   Setup/Launcher.ini, Setup/LauncherDataST.ini
+//   Setup/Launcher.ini, Setup/LauncherDataST.ini, Setup/<런처 exe>, Setup/LauncherUpdate.exe
 //   Patch/Full/<파일>, fh2.hex, efh.hex        (가장 새 FixDate)
 //   Patch/Delta/manifest.json, Delta/<이전 FixDate>/PL 과 패치 파일
 // 사용법: mono CdnGenerator.exe <출력 폴더> <포트> [LAUNCHERVERSION]
+// LAUNCHERVERSION 을 빌드된 런처와 다르게 주면 런처가 자가 업데이트를 한다.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -35,8 +36,8 @@ static class Program
         string[] versions = Directory.GetDirectories(sampleDir).Select(Path.GetFileName).OrderBy(v => v, StringComparer.Ordinal).ToArray();
         string fixDate = versions.Last();
         var game = new GameResourceManager().GetCurrentResource();
-        string launcherVersion = args.Length > 2 ? args[2]
-            : FileVersionInfo.GetVersionInfo(typeof(LauncherDataStWriter).Assembly.Location).FileVersion;
+        string launcherExe = typeof(LauncherDataStWriter).Assembly.Location;
+        string launcherVersion = args.Length > 2 ? args[2] : FileVersionInfo.GetVersionInfo(launcherExe).FileVersion;
 
         string setup = Path.Combine(outDir, SetupPath);
         Directory.CreateDirectory(setup);
@@ -48,6 +49,9 @@ static class Program
             "FSFIXDATE=" + fixDate,
             "FSREFIXDATE=" + fixDate,
             "LAUNCHERVERSION=" + launcherVersion) + "\r\n");
+        // 자가 업데이트: 업데이터 대역과, 그것이 받아 갈 런처
+        File.Copy(launcherExe, Path.Combine(setup, Path.GetFileName(launcherExe)), true);
+        File.Copy(Path.Combine(exeDir, "LauncherUpdate.exe"), Path.Combine(setup, "LauncherUpdate.exe"), true);
         LauncherDataStWriter.Write(setup, new Dictionary<string, string>
         {
             { "HTTPPATH_PATCH", PatchPath }, { "HTTPPATH_PATCH_QA", PatchPath }, { "FixDate", fixDate }, { "ServerCount", "2" },
