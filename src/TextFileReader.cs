@@ -24,13 +24,14 @@ public static class TextFileReader
     }
 
     /// <summary>
+    /// 인코딩은 File.ReadAllText 가 같은 BOM 으로 판별한다 (없으면 UTF-8).
     /// 실패하면 onError 를 부르고 null 을 돌려준다.
     /// </summary>
     public static string ReadAllText(string path, Action<Exception> onError)
     {
         try
         {
-            return File.ReadAllText(path, DetectEncoding(path));
+            return File.ReadAllText(path);
         }
         catch (Exception ex)
         {
