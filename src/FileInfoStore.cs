@@ -48,8 +48,8 @@ public class FileInfoStore
         foreach (string line in lines)
         {
             // A line without '=' is a section header, e.g. "[OPTION]" becomes section "OPTION".
-            // Blank lines start no section.
-            string[] pair = line.Split('=');
+            // Blank lines start no section. A value keeps any '=' after the first one.
+            string[] pair = line.Split(new[] { '=' }, 2);
             if (pair.Length < 2)
             {
                 if (!string.IsNullOrEmpty(pair[0]))

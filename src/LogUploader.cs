@@ -149,7 +149,8 @@ internal static class LogUploader
         FtpWebRequest request = (FtpWebRequest)WebRequest.Create(url);
         request.Method = method;
         request.Credentials = credential;
-        // Passive mode, binary transfer and no connection reuse, with 10 s timeouts per request.
+        // TLS, passive mode, binary transfer and no connection reuse, with 10 s timeouts per request.
+        request.EnableSsl = true;
         request.UsePassive = true;
         request.UseBinary = true;
         request.KeepAlive = false;

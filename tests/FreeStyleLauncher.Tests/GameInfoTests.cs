@@ -11,12 +11,12 @@ public class GameInfoTests
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "gameinfo.ini");
         try
         {
-            File.WriteAllText(path, "[FS1]\r\nProgramFolder=C:\\Games\\FS1\r\nFixDate=2026010101\r\n", Encoding.Unicode);
+            File.WriteAllText(path, "[FS1]\r\nProgramFolder=C:\\Games\\FS=1\r\nFixDate=2026010101\r\n", Encoding.Unicode);
 
             var store = new FileInfoStore(path);
             Assert.True(store.Load());
             Assert.Equal(Encoding.Unicode, store.Encoding);
-            Assert.Equal("C:\\Games\\FS1", store.GetValue("FS1", "ProgramFolder"));
+            Assert.Equal("C:\\Games\\FS=1", store.GetValue("FS1", "ProgramFolder"));
 
             store.SetValue("FS1", "FixDate", "2026121401");
             store.EnsureEntry("FSRE", "D:\\FSRE");
@@ -29,6 +29,7 @@ public class GameInfoTests
             var reloaded = new FileInfoStore(path);
             Assert.True(reloaded.Load());
             Assert.Equal("2026121401", reloaded.GetValue("FS1", "FixDate"));
+            Assert.Equal("C:\\Games\\FS=1", reloaded.GetValue("FS1", "ProgramFolder"));
             Assert.Equal("D:\\FSRE", reloaded.GetValue("FSRE", "ProgramFolder"));
             Assert.Equal("", reloaded.GetValue("FSRE", "FixDate"));
         }
