@@ -244,9 +244,8 @@ class Download
                     string exePath = Assembly.GetExecutingAssembly().Location;
                     File.AppendAllText($"{IOPath.GetDirectoryName(exePath)}\\logFile.txt", $"TaskCanceledException\r\n----local----- {localPath} __URL__ {pathURL} __ex__ {exorg.HResult.ToString()},{exorg.Message}\r\n");
                     StepManager.Instance.ExitProcess(exorg.Message);
+                    break;
                 }
-                else
-                    continue;
 			}
             catch (IOException ex)
             {
@@ -264,7 +263,6 @@ class Download
                 else
                 {
                     Semaphore.Release();
-                    continue;
                 }
             }
             catch (Exception ex)

@@ -27,9 +27,9 @@ namespace Patch
     /// </summary>
     public partial class MainWindow : Window
     {
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr LoadLibrary(string path);
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr GetProcAddress(IntPtr module, string method);
         [DllImport("kernel32.dll")]
         public static extern bool FreeLibrary(IntPtr module);
@@ -98,7 +98,8 @@ namespace Patch
             try
             {
                 // If this throws, the Loaded handler below is never attached, so the launcher
-                // check never starts. The exception is only logged.
+                // check never starts; the catch shows the error once the window is loaded and
+                // closes it.
                 PreLoaded_Init();
 
                 Loaded += (s, e) =>
@@ -111,6 +112,7 @@ namespace Patch
             catch (Exception ex)
             {
                 Logger.LogFile($"Exception : {ex.Message}", Logger.LogLevel.DevLog);
+                Loaded += (s, e) => ShowMessage(ex.Message, Close);
             }
 
             
@@ -131,7 +133,7 @@ namespace Patch
                 hModule = LoadLibrary(fullPath);
                 if (hModule == IntPtr.Zero)
                 {
-                    int err = GetLastError();
+                    int err = Marshal.GetLastWin32Error();
                     Logger.LogFile(
                         $"[Init] Apply_DLL LoadLibrary failed err={err}",
                         Logger.LogLevel.Info);
@@ -144,7 +146,7 @@ namespace Patch
 
             if (pAddressOfFunctionToCall == IntPtr.Zero)
             {
-                int err = GetLastError();
+                int err = Marshal.GetLastWin32Error();
                 Logger.LogFile(
                     $"[Init] Apply_DLL GetProcAddress failed err={err}",
                     Logger.LogLevel.Info);
@@ -1041,12 +1043,9 @@ namespace Patch
             try
             {
                 // The two ANSI strings must stay allocated until DLL_Main returns, so they are
-                // freed only after the await. If the module failed to load, DLL_Main is null and
-                // the call throws inside the task.
+                // freed only after the await, in finally. If the module failed to load, DLL_Main is
+                // null and the call throws inside the task.
                 int result = await Task.Run(() => DLL_Main(param));
-
-                for (int i = 0; i < param.Length; ++i)
-                    Marshal.FreeHGlobal(param[i]);
 
                 return result;
             }
@@ -1059,6 +1058,11 @@ namespace Patch
                 // The exception is rethrown after the message so the caller still sees the
                 // failure.
                 throw;
+            }
+            finally
+            {
+                for (int i = 0; i < param.Length; ++i)
+                    Marshal.FreeHGlobal(param[i]);
             }
         }
 
