@@ -594,19 +594,27 @@ internal class StepManager
         CheckListFileExist();
     }
 
+    // 잠겼거나 읽을 수 없는 파일은 null 을 돌려 불일치로 다룬다 (다시 받는다).
     private string ComputeFileHash(string filePath)
     {
         const int bufferSize = 81920;
         const FileOptions fileOptions = FileOptions.SequentialScan;
-        using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
-                                           FileShare.Read, bufferSize, fileOptions))
-        using (var sha256 = new SHA256Cng())
+        try
         {
-            byte[] hashBytes = sha256.ComputeHash(stream);
-            var sb = new StringBuilder(hashBytes.Length * 2);
-            for (int i = 0; i < hashBytes.Length; i++)
-                sb.Append(hashBytes[i].ToString("x2"));
-            return sb.ToString();
+            using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
+                                               FileShare.Read, bufferSize, fileOptions))
+            using (var sha256 = new SHA256Cng())
+            {
+                byte[] hashBytes = sha256.ComputeHash(stream);
+                var sb = new StringBuilder(hashBytes.Length * 2);
+                for (int i = 0; i < hashBytes.Length; i++)
+                    sb.Append(hashBytes[i].ToString("x2"));
+                return sb.ToString();
+            }
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 
@@ -1260,12 +1268,12 @@ internal class StepManager
         string[] bodyLines = content.Split('?');
 
         string[] sp = null;
-        string[] downloadFile = null;
-        string[] patchFile = null;
+        string[] downloadFile = new string[0];
+        string[] patchFile = new string[0];
         foreach (string body in bodyLines)
         {
             sp = body.Split('<');
-            if (string.IsNullOrEmpty(sp[1])) continue;
+            if (sp.Length < 2 || string.IsNullOrEmpty(sp[1])) continue;
             string fileType = sp[0];
 
             sp = sp[1].Split('>');
@@ -1382,6 +1390,8 @@ internal class StepManager
                 }
 
                 await Task.Delay(MismatchFileListCap);
+                // 다운로드는 모두 미리 걸려 있으므로, 앞선 패치가 실패했으면 남은 패치는 적용하지 않는다.
+                if (IsStop) return;
                 MainWindow.SetStepLabel(FreeStyleLauncher.res.text.Status_ApplyingPatch);
                 int result = await MainWindow.CallPatcher(fileLocalPath, addPath);
                 try { File.Delete(fileLocalPath); }
@@ -1389,6 +1399,8 @@ internal class StepManager
 
                 if (result < 0)
                 {
+                    // 동시에 적용되던 패치가 함께 실패해도 복구(해시 체크/전체 다운로드)는 한 번만 시작한다.
+                    if (IsStop) return;
                     IsStop = true;
                     if (result == -9)
                     {
@@ -1420,6 +1432,10 @@ internal class StepManager
             });
             CacheStringBuilder.Clear();
         }
+
+        // 받을 파일도 패치할 파일도 없으면 (delete 만 있는 PL) 완료를 알릴 콜백이 없으므로 여기서 완료한다.
+        if (downloadTotalCount == 0 && patchTotalCount == 0)
+            PatchComplete(true, true, 1f, 1f);
     }
 
     public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float pathPer)
