@@ -399,20 +399,28 @@ internal class StepManager
     private string ComputeFileHash(string filePath)
     {
         // Streams the file through SHA-256 with an 80 KB buffer and a sequential-scan hint instead
-        // of reading it whole. FileShare.Read lets other readers keep the file open.
-        using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan))
-        using (var sha256 = SHA256.Create())
+        // of reading it whole. FileShare.Read lets other readers keep the file open. A locked or
+        // unreadable file gives null, which every caller counts as a mismatch.
+        try
         {
-            byte[] hashBytes = sha256.ComputeHash(fs);
-
-            StringBuilder sb = new StringBuilder(64);
-            for (int i = 0; i < hashBytes.Length; i++)
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan))
+            using (var sha256 = SHA256.Create())
             {
-                // "x2" gives two lowercase hex digits per byte, 64 characters in all.
-                sb.Append(hashBytes[i].ToString("x2"));
-            }
+                byte[] hashBytes = sha256.ComputeHash(fs);
 
-            return sb.ToString();
+                StringBuilder sb = new StringBuilder(64);
+                for (int i = 0; i < hashBytes.Length; i++)
+                {
+                    // "x2" gives two lowercase hex digits per byte, 64 characters in all.
+                    sb.Append(hashBytes[i].ToString("x2"));
+                }
+
+                return sb.ToString();
+            }
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 
@@ -980,7 +988,7 @@ internal class StepManager
                 UseShellExecute = true
             });
 
-            Task.Delay(500);
+            Task.Delay(500).Wait();
             Environment.Exit(0);
         }
     }
@@ -1115,8 +1123,8 @@ internal class StepManager
                 // are only kept, and a later record of the same kind replaces an earlier one.
                 string[] patches = contents.Split('?');
                 string[] split = null;
-                string[] nList = null;
-                string[] pList = null;
+                string[] nList = new string[0];
+                string[] pList = new string[0];
 
 
                 foreach (string item in patches)
@@ -1124,7 +1132,7 @@ internal class StepManager
                     split = item.Split('<');
 
                     // 만약 다운로드할게 없다면 해당 단계는 건너 뜁니다.
-                    if (string.IsNullOrEmpty(split[1]))
+                    if (split.Length < 2 || string.IsNullOrEmpty(split[1]))
                         continue;
 
                     switch (split[0])
@@ -1267,6 +1275,8 @@ internal class StepManager
                             }
 
                             await Task.Delay(10);
+                            // 다운로드는 모두 미리 걸려 있으므로, 앞선 패치가 실패했으면 남은 패치는 적용하지 않는다.
+                            if (IsStop) return;
 
                             MainWindow.SetStepLabel(res.text.Status_ApplyingPatch);
                             int result = await MainWindow.CallPatcher(fileLocalPath, addPath);
@@ -1275,10 +1285,12 @@ internal class StepManager
 
                             if (result < 0)
                             {
+                                // 동시에 적용되던 패치가 함께 실패해도 해시 체크는 한 번만 시작한다.
+                                if (IsStop) return;
                                 // -9: 재시도 필요 → 해시 체크부터 다시 수행.
                                 if (result == -9)
                                 {
-                                    IsStop = true;  // for 루프 중단 (중복 ExitProcess 방지)
+                                    IsStop = true;  // 남은 패치 콜백 중단 (중복 해시 체크 방지)
                                     CurStep = Step.STEP_INTEGRITYCHECK;
                                     Logger.LogFile("[Retry] hash-check after patch apply failure (result=-9)", Logger.LogLevel.Info);
                                     CheckHash();
@@ -1303,6 +1315,10 @@ internal class StepManager
                     });
                     CacheStringBuilder.Clear();
                 }
+
+                // 받을 파일도 패치할 파일도 없으면 (delete 만 있는 PL) 완료를 알릴 콜백이 없으므로 여기서 완료한다.
+                if (downloadTotalCount == 0 && patchTotalCount == 0)
+                    PatchComplete(true, true, 1f, 1f);
             }
 
         }

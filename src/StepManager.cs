@@ -263,20 +263,28 @@ class StepManager
         CheckListFileExist();
     }
 
+    // 잠겼거나 읽을 수 없는 파일은 null 을 돌려 불일치로 다룬다 (다시 받는다).
     private string ComputeFileHash(string filePath)
     {
-        using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan))
+        try
         {
-            using (var sha256 = SHA256.Create())
+            using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan))
             {
-                byte[] hash = sha256.ComputeHash(stream);
-                var hex = new StringBuilder(64);
-                for (int i = 0; i < hash.Length; i++)
+                using (var sha256 = SHA256.Create())
                 {
-                    hex.Append(hash[i].ToString("x2"));
+                    byte[] hash = sha256.ComputeHash(stream);
+                    var hex = new StringBuilder(64);
+                    for (int i = 0; i < hash.Length; i++)
+                    {
+                        hex.Append(hash[i].ToString("x2"));
+                    }
+                    return hex.ToString();
                 }
-                return hex.ToString();
             }
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 
@@ -676,7 +684,7 @@ class StepManager
             String argumentString = System.Environment.CommandLine;
             var psi = new ProcessStartInfo() { FileName = path, Arguments = argumentString, UseShellExecute = true };
             System.Diagnostics.Process.Start(psi);
-            Task.Delay(500);
+            Task.Delay(500).Wait();
             Environment.Exit(0);
         }
     }
@@ -808,13 +816,13 @@ class StepManager
             bool downloadComplete = true;
             bool patchComplete = true;
             string[] temp;
-            string[] newList = null;
-            string[] patchList = null;
+            string[] newList = new string[0];
+            string[] patchList = new string[0];
             string[] trash = deletePatches.Split(new char[] { '?' });
             foreach (string item in trash)
             {
                 temp = item.Split(new char[] { '<' });
-                if (!string.IsNullOrEmpty(temp[1]))
+                if (temp.Length > 1 && !string.IsNullOrEmpty(temp[1]))
                 {
                     switch (temp[0])
                     {
@@ -925,11 +933,15 @@ class StepManager
                             return;
                         }
                         await Task.Delay(10);
+                        // 다운로드는 모두 미리 걸려 있으므로, 앞선 패치가 실패했으면 남은 패치는 적용하지 않는다.
+                        if (IsStop) return;
                         MainWindow.SetStepLabel(res.text.Status_ApplyingPatch);
                         int error = await MainWindow.CallPatcher(fileLocalPath, addPath);
                         File.Delete(fileLocalPath);
                         if (error < 0)
                         {
+                            // 동시에 적용되던 패치가 함께 실패해도 해시 체크는 한 번만 시작한다.
+                            if (IsStop) return;
                             if (error == -9)
                             {
                                 IsStop = true;
@@ -949,6 +961,10 @@ class StepManager
                 });
                 CacheStringBuilder.Clear();
             }
+
+            // 받을 파일도 패치할 파일도 없으면 (delete 만 있는 PL) 완료를 알릴 콜백이 없으므로 여기서 완료한다.
+            if (downloadTotalCount == 0 && patchTotalCount == 0)
+                PatchComplete(true, true, 1f, 1f);
         }
     }
 
