@@ -33,8 +33,6 @@ namespace Patch
         public static extern IntPtr GetProcAddress(IntPtr module, string method);
         [DllImport("kernel32.dll")]
         public static extern bool FreeLibrary(IntPtr module);
-        [DllImport("kernel32.dll")]
-        public static extern int GetLastError();
 
         private const int GWL_HWNDPARENT = -8;
         private const uint SWP_NOMOVE = 0x0002;
