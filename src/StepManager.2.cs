@@ -48,12 +48,12 @@ internal class StepManager
     public bool IsQAMode = false;
     private readonly HashSet<string> _qaFallbackLogged = new HashSet<string>();
 
-    // - _gameInfofile: 전역 gameinfo (GameInfoKey 별 ProgramFolder/FixDate 보관)
+    // - _gameInfoFile: 전역 gameinfo (GameInfoKey 별 ProgramFolder/FixDate 보관)
     // - _gameResourceManager: CLI 인자로 결정된 에디션
     // - _commonResourceManager: 공통 리소스
     private Patch.GameResourceManager _gameResourceManager;
     private Patch.CommonResourceManager _commonResourceManager;
-    private FileInfoStore _gameInfofile;
+    private FileInfoStore _gameInfoFile;
     private bool _gameInfoCreated = false;
 
     public Patch.GameResourceManager GameResourceManager => _gameResourceManager;
@@ -92,7 +92,7 @@ internal class StepManager
         }
 
         string gameInfoPath = Path.Combine(windir, FreeStyleLauncher.res.text.Sys_GameInfoFileName);
-        _gameInfofile = new FileInfoStore(gameInfoPath);
+        _gameInfoFile = new FileInfoStore(gameInfoPath);
 
         // 새 분리 매니저. SetGameTypeFromCommandLine 은 Init() 의 args-dump 이후에 호출한다
         // (raw command line 이 진단 로그에 먼저 남도록).
@@ -115,7 +115,7 @@ internal class StepManager
         HasLaunchParam = hasLaunchParam;
         IsQAMode = DetectQAMode();
         LauncherLog.Write("Init", $"qaMode={IsQAMode}");
-        SetLauncerInfo();   // Launcher.ini loaded
+        SetLauncherInfo();   // Launcher.ini loaded
         SetFileInfo();      // gameinfo loaded
         SetGameInfo();      // GameInfoKey determined with QA suffix
         if (_gameInfoCreated) { _gameInfoCreated = false; TrySaveGameInfo(); }
@@ -210,7 +210,7 @@ internal class StepManager
         };
     }
 
-    void SetLauncerInfo()
+    void SetLauncherInfo()
     {
         CacheStringBuilder.Clear();
         string initfile = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Launcher.ini");
@@ -331,19 +331,19 @@ internal class StepManager
 
     void SetFileInfo()
     {
-        string path = _gameInfofile.FilePath;
+        string path = _gameInfoFile.FilePath;
         if (!File.Exists(path))
         {
             LogGameInfoMissing(path);
             TryCreateGameInfo(path);
             return;
         }
-        if (!_gameInfofile.Load(ex => Logger.LogFile($"[GameInfo] read failed ex={ex.GetType().Name} msg={ex.Message}", Logger.LogLevel.Info)))
+        if (!_gameInfoFile.Load(ex => Logger.LogFile($"[GameInfo] read failed ex={ex.GetType().Name} msg={ex.Message}", Logger.LogLevel.Info)))
         {
             Logger.LogFile($"[GameInfo] load EMPTY path='{path}' size={GetFileLength(path)}", Logger.LogLevel.Info);
             return;
         }
-        Logger.LogFile($"[GameInfo] loaded sections={_gameInfofile.Sections.Count} [{string.Join(", ", _gameInfofile.Sections.Keys)}] encoding={_gameInfofile.Encoding.WebName}", Logger.LogLevel.Info);
+        Logger.LogFile($"[GameInfo] loaded sections={_gameInfoFile.Sections.Count} [{string.Join(", ", _gameInfoFile.Sections.Keys)}] encoding={_gameInfoFile.Encoding.WebName}", Logger.LogLevel.Info);
     }
 
     // gameinfo.ini 부재 원인을 로그로 남긴다 — 복구는 기존대로 신규 생성이다.
@@ -391,7 +391,7 @@ internal class StepManager
     {
         try
         {
-            _gameInfofile.Save();
+            _gameInfoFile.Save();
             _gameInfoCreated = true;
             Logger.LogFile($"[GameInfo] CREATED path='{infoPath}'", Logger.LogLevel.Info);
             LogDefaultProgramFolderState();
@@ -410,8 +410,8 @@ internal class StepManager
     {
         try
         {
-            _gameInfofile.Save();
-            Logger.LogFile($"[GameInfo] seeded sections={_gameInfofile.Sections.Count} [{string.Join(", ", _gameInfofile.Sections.Keys)}]", Logger.LogLevel.Info);
+            _gameInfoFile.Save();
+            Logger.LogFile($"[GameInfo] seeded sections={_gameInfoFile.Sections.Count} [{string.Join(", ", _gameInfoFile.Sections.Keys)}]", Logger.LogLevel.Info);
         }
         catch (Exception e)
         {
@@ -461,7 +461,7 @@ internal class StepManager
                 return;
             }
 
-            SetLauncerInfo();
+            SetLauncherInfo();
 
             if (CheckLauncherUpdate())
             {
@@ -531,12 +531,12 @@ internal class StepManager
     // GameInfoKey 에 등록된 ProgramFolder 사용. 미등록이면 기본 설치 폴더로 등록한다.
     string ResolveAndApplyProgramFolder()
     {
-        string programFolder = _gameInfofile.GetValue(GameInfoKey, "ProgramFolder");
+        string programFolder = _gameInfoFile.GetValue(GameInfoKey, "ProgramFolder");
         bool hasRegistered = !string.IsNullOrEmpty(programFolder);
         if (!hasRegistered)
         {
             programFolder = _gameResourceManager.GetDefaultProgramFolder();
-            _gameInfofile.EnsureEntry(GameInfoKey, programFolder);
+            _gameInfoFile.EnsureEntry(GameInfoKey, programFolder);
         }
         Logger.LogFile($"[GameInfo] program folder resolved key={GameInfoKey} source={(hasRegistered ? "registered" : "default")} path='{(string.IsNullOrEmpty(programFolder) ? "(null)" : programFolder)}' dirExists={!string.IsNullOrEmpty(programFolder) && Directory.Exists(programFolder)}", Logger.LogLevel.Info);
 
@@ -572,8 +572,8 @@ internal class StepManager
         CurStep = Step.STEP_INTEGRITYCHECK;
         IsSkipCheckHex = false;
         UseEssentialHex = false;
-        string fileDirctory = MainWindow.ExeLabel.Text.ToString();
-        string fh2File=CacheStringBuilder.AppendFormat("{0}\\fh2.hex", fileDirctory).ToString();
+        string fileDirectory = MainWindow.ExeLabel.Text.ToString();
+        string fh2File=CacheStringBuilder.AppendFormat("{0}\\fh2.hex", fileDirectory).ToString();
 
         if (File.Exists(fh2File))
             File.Delete(fh2File);
@@ -620,8 +620,8 @@ internal class StepManager
 
     public string GetLocalClientVersion()
     {
-        if (!_gameInfofile.HasSection(GameInfoKey)) return null;
-        return _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        if (!_gameInfoFile.HasSection(GameInfoKey)) return null;
+        return _gameInfoFile.GetValue(GameInfoKey, "FixDate");
     }
 
     public bool IsUpdateRequired()
@@ -635,10 +635,10 @@ internal class StepManager
 
         string remoteVersion = LauncherDic[remoteVersionKey];
 
-        if (!_gameInfofile.HasSection(GameInfoKey)) return true;
-        if (_gameInfofile.GetValue(GameInfoKey, "FixDate") == null) return true;
+        if (!_gameInfoFile.HasSection(GameInfoKey)) return true;
+        if (_gameInfoFile.GetValue(GameInfoKey, "FixDate") == null) return true;
 
-        string localVersion = _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        string localVersion = _gameInfoFile.GetValue(GameInfoKey, "FixDate");
         return remoteVersion != localVersion;
     }
 
@@ -647,7 +647,7 @@ internal class StepManager
         if (!PatchDic.ContainsKey("FixDate")) return;
 
         string newFixDate = PatchDic["FixDate"];
-        _gameInfofile.SetValue(GameInfoKey, "FixDate", newFixDate);
+        _gameInfoFile.SetValue(GameInfoKey, "FixDate", newFixDate);
 
         string remoteVersionKey = _gameResourceManager.GetCurrentResource()?.LauncherFixDateKey;
         if (!string.IsNullOrEmpty(remoteVersionKey))
@@ -684,7 +684,7 @@ internal class StepManager
         Logger.LogFile($"[FileCheck] START path={path} skipHex={IsSkipCheckHex} hex={hexName} essential={UseEssentialHex}", Logger.LogLevel.DevLog);
         var downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int currentCount = 0;
-        int checkeSumCount = 0;
+        int checkSumCount = 0;
         int lastReportedPercent = -1;
 
         await Task.Run(() =>
@@ -695,7 +695,7 @@ internal class StepManager
                 // 인한 영구 mismatch 루프 방지.
                 if (CurStep == Step.STEP_FINALCHECK && _lastDownloadList != null && _lastDownloadList.Count > 0)
                 {
-                    checkeSumCount += _lastDownloadList.Count;
+                    checkSumCount += _lastDownloadList.Count;
                     var mismatchSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var pathBuilder = new StringBuilder();
 
@@ -728,7 +728,7 @@ internal class StepManager
                             pathBuilder.Clear();
                         }
                         currentCount++;
-                        ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                        ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                     }
 
                     int reducedTotal = _lastDownloadList.Count;
@@ -739,7 +739,7 @@ internal class StepManager
                     return;
                 }
 
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
 
                 int fileMissing = 0;
                 int fileMismatch = 0;
@@ -777,7 +777,7 @@ internal class StepManager
                         }
                     }
                     int cur = Interlocked.Increment(ref currentCount);
-                    ReportProgressConcurrent(cur, checkeSumCount);
+                    ReportProgressConcurrent(cur, checkSumCount);
                 });
 
                 foreach (string t in tamperedBag) downloadList.Add(t);
@@ -788,7 +788,7 @@ internal class StepManager
         });
 
         _lastDownloadList = downloadList.ToList();
-        ProcessFileHash(currentCount, checkeSumCount, _lastDownloadList);
+        ProcessFileHash(currentCount, checkSumCount, _lastDownloadList);
     }
 
     private static bool IsInsideFolder(string folder, string fileName)
@@ -875,7 +875,7 @@ internal class StepManager
 
     public void CompareVersion(List<string> downloadList, bool isSkipCheckHex)
     {
-        var fileDirctory = MainWindow.ExeLabel.Text.ToString();
+        var fileDirectory = MainWindow.ExeLabel.Text.ToString();
         Logger.LogFile($"[Flow] CompareVersion enter: downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}, skipHex={isSkipCheckHex}", Logger.LogLevel.DevLog);
 
         CacheStringBuilder.ToString();
@@ -889,7 +889,7 @@ internal class StepManager
         }
 
         string fileVer = PatchDic["FixDate"];
-        string localFixDate = _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        string localFixDate = _gameInfoFile.GetValue(GameInfoKey, "FixDate");
         string gameName = _gameResourceManager.GetCurrentResource().GameInfoKey; // QA 접미 없는 원본, 진단 가독성
         Logger.LogFile($"[Session] game={gameName} local={localFixDate} server={fileVer}", Logger.LogLevel.Info);
 
@@ -910,7 +910,7 @@ internal class StepManager
 
         string downloadUrl = CacheStringBuilder.AppendFormat("{0}\\Delta\\manifest.json", PatchPath).ToString();
         CacheStringBuilder.Clear();
-        string destinationPath = CacheStringBuilder.AppendFormat("{0}\\manifest.json", fileDirctory).ToString();
+        string destinationPath = CacheStringBuilder.AppendFormat("{0}\\manifest.json", fileDirectory).ToString();
         CacheStringBuilder.Clear();
 
         this.Download.DownloadAsyncResource(downloadUrl, destinationPath, (fileLocalPath, down, total) =>
@@ -1150,7 +1150,7 @@ internal class StepManager
     private void ProcessingPatchList(PatchListData data, List<string> downloadList)
     {
         Logger.LogFile($"[Flow] ProcessingPatchList enter: data={(data == null ? "null" : "notnull")}, downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}", Logger.LogLevel.DevLog);
-        var fileDirctory = MainWindow.ExeLabel.Text.ToString();
+        var fileDirectory = MainWindow.ExeLabel.Text.ToString();
 
         string destinationPath= null;
         string downloadUrl = null;
@@ -1179,7 +1179,7 @@ internal class StepManager
                 Logger.LogFile($"[Download] Full batch START count={count} cycle={_finalCheckCycle}", Logger.LogLevel.Info);
                 for (int i = 0; i < count; i++)
                 {
-                    destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirctory, downloadList[i]).ToString();
+                    destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirectory, downloadList[i]).ToString();
                     CacheStringBuilder.Clear();
                     downloadUrl = CacheStringBuilder.AppendFormat("{0}\\Full\\{1}", PatchPath, downloadList[i]).ToString();
                     CacheStringBuilder.Clear();
@@ -1232,7 +1232,7 @@ internal class StepManager
             {
                 CurStep = TotalStep;
                 ApplyPatchedFixDate();
-                _gameInfofile.Save();
+                _gameInfoFile.Save();
                 MainWindow.SetTotalBar(1f);
 
                 Logger.LogFile("[FileCheck] all files verified, launching game.", Logger.LogLevel.Info);
@@ -1284,12 +1284,12 @@ internal class StepManager
                     for (int i = 0; i < sp.Length; i++)
                     {
                         string fileName = sp[i];
-                        if (!IsInsideFolder(fileDirctory, fileName))
+                        if (!IsInsideFolder(fileDirectory, fileName))
                         {
                             Logger.LogFile($"[Patch] delete entry outside program folder skipped: {fileName}", Logger.LogLevel.Info);
                             continue;
                         }
-                        string filePath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirctory, fileName).ToString();
+                        string filePath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirectory, fileName).ToString();
                         CacheStringBuilder.Clear();
                         if(File.Exists(filePath))
                         File.Delete(filePath);
@@ -1297,11 +1297,11 @@ internal class StepManager
                     break;
                 case "new":
                     downloadComplete = false;
-                    downloadFile = sp.Where(n => IsInsideFolder(fileDirctory, n)).ToArray();
+                    downloadFile = sp.Where(n => IsInsideFolder(fileDirectory, n)).ToArray();
                     break;
                 case "patch":
                     patchComplete = false;
-                    patchFile = sp.Where(n => IsInsideFolder(fileDirctory, n)).ToArray();
+                    patchFile = sp.Where(n => IsInsideFolder(fileDirectory, n)).ToArray();
                     break;
                 default:
                     break;
@@ -1326,7 +1326,7 @@ internal class StepManager
 
         for (int i = 0; i < downloadTotalCount; i++)
         {
-            destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirctory, downloadList[i]).ToString();
+            destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirectory, downloadList[i]).ToString();
             CacheStringBuilder.Clear();
             downloadUrl = CacheStringBuilder.AppendFormat("{0}\\Full\\{1}", PatchPath, downloadList[i]).ToString();
             CacheStringBuilder.Clear();
@@ -1360,10 +1360,10 @@ internal class StepManager
        MainWindow.SetStepLabel(FreeStyleLauncher.res.text.Status_ApplyingPatch);
         // Patch (async)
         bool IsStop=false;
-        string addPath = fileDirctory + "\\";
+        string addPath = fileDirectory + "\\";
         for (int i = 0; i < patchTotalCount && !IsStop; i++)
         {
-            destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirctory, patchFile[i]).ToString();
+            destinationPath = CacheStringBuilder.AppendFormat("{0}\\{1}", fileDirectory, patchFile[i]).ToString();
             CacheStringBuilder.Clear();
 
             downloadUrl = CacheStringBuilder.AppendFormat("{0}\\Delta\\{1}\\{2}", PatchPath, deltaPatchPath, patchFile[i]).ToString();
@@ -1438,7 +1438,7 @@ internal class StepManager
             PatchComplete(true, true, 1f, 1f);
     }
 
-    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float pathPer)
+    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float patchPer)
     {
         //파일 다운로드, 패치 완료시
         if (downloadComplete && patchDone)
@@ -1451,7 +1451,7 @@ internal class StepManager
         }
         else
         {
-            MainWindow.SetTotalBar((downPer + pathPer) * 0.125f + ((int)CurStep - 1f) / (int)TotalStep);
+            MainWindow.SetTotalBar((downPer + patchPer) * 0.125f + ((int)CurStep - 1f) / (int)TotalStep);
         }
     }
 
@@ -1522,15 +1522,15 @@ internal class StepManager
             Directory.CreateDirectory(newPath);
         }
 
-        _gameInfofile.EnsureEntry(GameInfoKey, newPath);
-        _gameInfofile.SetValue(GameInfoKey, "ProgramFolder", newPath);
+        _gameInfoFile.EnsureEntry(GameInfoKey, newPath);
+        _gameInfoFile.SetValue(GameInfoKey, "ProgramFolder", newPath);
         MainWindow.ExeLabel.Text = newPath;
         SaveFileInfo();
     }
 
     void SaveFileInfo()
     {
-        _gameInfofile.Save();
+        _gameInfoFile.Save();
     }
 
     private string GetPatchFolder(string targetVersion)

@@ -37,7 +37,7 @@ internal class StepManager
 
     private Patch.GameResourceManager _gameResourceManager;
     private Patch.CommonResourceManager _commonResourceManager;
-    FileInfoStore _gameInfofile;
+    FileInfoStore _gameInfoFile;
     private PatchManifest _patchManifest;
 
 
@@ -75,7 +75,7 @@ internal class StepManager
         // The game info file sits in the Windows folder and is shared by all game types. Each type
         // has its own section, named by GameInfoKey.
         string path = Path.Combine(Environment.GetEnvironmentVariable("WINDIR"), res.text.Sys_GameInfoFileName);
-        _gameInfofile = new FileInfoStore(path);
+        _gameInfoFile = new FileInfoStore(path);
 
         _gameResourceManager = new Patch.GameResourceManager();
         _commonResourceManager = new Patch.CommonResourceManager();
@@ -89,11 +89,11 @@ internal class StepManager
         HasLaunchParam = _gameResourceManager.SetGameTypeFromCommandLine(CommandArg);
 
         MainWindow = mainWindow;
-        SetLauncerInfo();
+        SetLauncherInfo();
         SetFileInfo();
         SetGameInfo();
         // Download keeps this host. The key is then removed from LauncherDic and comes back only
-        // when SetLauncerInfo reloads the file.
+        // when SetLauncherInfo reloads the file.
         Download = new Download(LauncherDic["HTTPIP"]);
         LauncherDic.Remove("HTTPIP");
     }
@@ -121,7 +121,7 @@ internal class StepManager
         get { return !LauncherDic.ContainsKey("FS_HIDE_OPTION") || LauncherDic["FS_HIDE_OPTION"] == "1"; }
     }
 
-    private void SetLauncerInfo()
+    private void SetLauncherInfo()
     {
         CacheStringBuilder.Clear();
         string szDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -219,13 +219,13 @@ internal class StepManager
     {
         // A missing game info file ends the run, because SetGameInfo needs it for the program
         // folder.
-        if (!File.Exists(_gameInfofile.FilePath))
+        if (!File.Exists(_gameInfoFile.FilePath))
         {
             ExitProcess(Patch.Models.ErrorCode.ERR_INIT_GAME_INFO);
             return;
         }
 
-        _gameInfofile.Load();
+        _gameInfoFile.Load();
     }
 
     string GetContents(string path)
@@ -256,7 +256,7 @@ internal class StepManager
                     return;
                 }
 
-                SetLauncerInfo();
+                SetLauncherInfo();
                 IsQAMode = false;
                 // CheckLauncherUpdate ends the process when versions differ, so SetGameInfo runs
                 // only when they match.
@@ -310,13 +310,13 @@ internal class StepManager
     {
         // A missing ProgramFolder falls back to the resource default, with QA appended in QA mode,
         // and is recorded through EnsureEntry.
-        string programFolder = _gameInfofile.GetValue(GameInfoKey, "ProgramFolder");
+        string programFolder = _gameInfoFile.GetValue(GameInfoKey, "ProgramFolder");
         if (string.IsNullOrEmpty(programFolder))
         {
             programFolder = _gameResourceManager.GetDefaultProgramFolder();
             if (IsQAMode && !string.IsNullOrEmpty(programFolder))
                 programFolder += "QA";
-            _gameInfofile.EnsureEntry(GameInfoKey, programFolder);
+            _gameInfoFile.EnsureEntry(GameInfoKey, programFolder);
         }
         if (!string.IsNullOrEmpty(programFolder) && !Directory.Exists(programFolder))
             Directory.CreateDirectory(programFolder);
@@ -435,10 +435,10 @@ internal class StepManager
         string launcherFixKey = LauncherDic[launcherFixDateKey];
         // A missing section or FixDate counts as needing an update. Otherwise any difference from
         // the launcher ini value does.
-        if (!_gameInfofile.HasSection(GameInfoKey)) return true;
-        var fixDate = _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        if (!_gameInfoFile.HasSection(GameInfoKey)) return true;
+        var fixDate = _gameInfoFile.GetValue(GameInfoKey, "FixDate");
         if (fixDate == null) return true;
-        string dateFixKey = _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        string dateFixKey = _gameInfoFile.GetValue(GameInfoKey, "FixDate");
         return launcherFixKey != dateFixKey;
     }
 
@@ -450,7 +450,7 @@ internal class StepManager
         string newFixDate = PatchDic["FixDate"];
         // Also copied into LauncherDic so IsUpdateRequired reports no update for the version just
         // installed.
-        _gameInfofile.SetValue(GameInfoKey, "FixDate", newFixDate);
+        _gameInfoFile.SetValue(GameInfoKey, "FixDate", newFixDate);
 
         string launcherFixDateKey = _gameResourceManager.GetCurrentResource()?.LauncherFixDateKey;
         if (!string.IsNullOrEmpty(launcherFixDateKey))
@@ -563,7 +563,7 @@ internal class StepManager
         // once.
         HashSet<string> downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int currentCount = 0;
-        int checkeSumCount = 0;
+        int checkSumCount = 0;
         int lastReportedPercent = -1;
 
         await Task.Run(() =>
@@ -572,7 +572,7 @@ internal class StepManager
             {
                 var addPath = _gameResourceManager.GetCurrentResource().AssetBundleAddPath;
                 string curPath = path + addPath;
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
 
                 var etor = dic.GetEnumerator();
                 StringBuilder strBuilder = new StringBuilder();
@@ -597,13 +597,13 @@ internal class StepManager
                     strBuilder.Clear();
                     currentCount++;
 
-                    ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                    ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                 }
             });
 
             ReadFileList($"{path}\\fh.hex", (split, dic) =>
             {
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
 
                 StringBuilder strBuilder = new StringBuilder();
                 List<byte[]> arrByteBuilder = new List<byte[]>();
@@ -699,12 +699,12 @@ internal class StepManager
 
                     currentCount++;
 
-                    ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                    ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                 }
             });
         });
 
-        ProcessFileHash(currentCount, checkeSumCount, downloadList.ToList());
+        ProcessFileHash(currentCount, checkSumCount, downloadList.ToList());
     }
 
     private async void CheckListHexFile_FS1_PerFile()
@@ -714,7 +714,7 @@ internal class StepManager
 
         HashSet<string> downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int currentCount = 0;
-        int checkeSumCount = 0;
+        int checkSumCount = 0;
         int lastReportedPercent = -1;
 
         await Task.Run(() =>
@@ -726,7 +726,7 @@ internal class StepManager
                 // as a mismatch.
                 if (CurStep == Step.STEP_FINALCHECK && _lastDownloadList != null && _lastDownloadList.Count > 0)
                 {
-                    checkeSumCount += _lastDownloadList.Count;
+                    checkSumCount += _lastDownloadList.Count;
                     var newMismatches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     StringBuilder sb = new StringBuilder();
 
@@ -756,7 +756,7 @@ internal class StepManager
                         }
 
                         currentCount++;
-                        ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                        ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                     }
 
                     Logger.LogFile($"[FileCheck] DONE(scope-reduced) total={_lastDownloadList.Count} mismatch={newMismatches.Count} result={(newMismatches.Count == 0 ? "SUCCESS" : "FAIL")}", Logger.LogLevel.Info);
@@ -766,7 +766,7 @@ internal class StepManager
                     return;
                 }
 
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
 
                 var etor = dic.GetEnumerator();
                 StringBuilder strBuilder = new StringBuilder();
@@ -794,14 +794,14 @@ internal class StepManager
                     strBuilder.Clear();
                     currentCount++;
 
-                    ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                    ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                 }
             });
         });
 
         // Kept so the next STEP_FINALCHECK pass can limit itself to these files.
         _lastDownloadList = downloadList.ToList();
-        ProcessFileHash(currentCount, checkeSumCount, _lastDownloadList);
+        ProcessFileHash(currentCount, checkSumCount, _lastDownloadList);
     }
 
     private bool PromoteAAPreDownLoadFiles(string clientRoot)
@@ -908,7 +908,7 @@ internal class StepManager
             return;
         }
         string targetVersion = PatchDic["FixDate"];
-        string fileVer = _gameInfofile.GetValue(GameInfoKey, "FixDate");
+        string fileVer = _gameInfoFile.GetValue(GameInfoKey, "FixDate");
         if (targetVersion == fileVer)
         {
             Logger.LogFile($"[Flow] CompareVersion: FixDate MATCH ({targetVersion}) → ProcessingPatchList(null, downloadList)", Logger.LogLevel.DevLog);
@@ -1092,7 +1092,7 @@ internal class StepManager
                     // game is prepared.
                     CurStep = TotalStep;
                     ApplyPatchedFixDate();
-                    _gameInfofile.Save();
+                    _gameInfoFile.Save();
                     MainWindow.SetTotalBar(1);
                     Logger.LogFile("[FileCheck] all files verified, launching game.", Logger.LogLevel.Info);
 
@@ -1324,7 +1324,7 @@ internal class StepManager
         }
     }
 
-    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float pathPer)
+    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float patchPer)
     {
         if (downloadComplete && patchDone)
         {
@@ -1339,9 +1339,9 @@ internal class StepManager
         else
         {
             // Download and patch share one step's quarter of the total bar, since (downPer +
-            // pathPer) * 0.125 is at most 0.25. Example: downloads at 0.5 and patches at 1.0 add
+            // patchPer) * 0.125 is at most 0.25. Example: downloads at 0.5 and patches at 1.0 add
             // 0.1875 to the step base.
-            MainWindow.SetTotalBar((downPer + pathPer) * 0.125f + ((int)CurStep - 1) / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((downPer + patchPer) * 0.125f + ((int)CurStep - 1) / (float)(int)TotalStep);
         }
 
     }
@@ -1403,8 +1403,8 @@ internal class StepManager
             Directory.CreateDirectory(newPath);
 
         // Saved at once, unlike FixDate changes.
-        _gameInfofile.EnsureEntry(GameInfoKey, newPath);
-        _gameInfofile.SetValue(GameInfoKey, "ProgramFolder", newPath);
+        _gameInfoFile.EnsureEntry(GameInfoKey, newPath);
+        _gameInfoFile.SetValue(GameInfoKey, "ProgramFolder", newPath);
 
         MainWindow.ExeLabel.Text = newPath;
         SaveFileInfo();
@@ -1438,7 +1438,7 @@ internal class StepManager
 
     private void SaveFileInfo()
     {
-        _gameInfofile.Save();
+        _gameInfoFile.Save();
     }
 
     // folder + "\\" + relative 로 만든 경로가 folder 안에 머무는지 확인.

@@ -90,7 +90,7 @@ class StepManager
 	{
 		MainWindow = mainWindow;
 
-        SetLauncerInfo();
+        SetLauncherInfo();
         SetFileInfo();
 
         Download = new Download(LauncherDic["HTTPIP"]);
@@ -99,7 +99,7 @@ class StepManager
 
 
 
-    private void SetLauncerInfo()
+    private void SetLauncherInfo()
 	{
         CacheStringBuilder.Clear();
         string filePath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "FSLauncherReboot.ini");
@@ -212,7 +212,7 @@ class StepManager
             }
 
             // Set launcher file info.
-            SetLauncerInfo();
+            SetLauncherInfo();
             if (LauncherDic.ContainsKey("HTTPIP"))
             {
                 LauncherDic.Remove("HTTPIP");
@@ -351,7 +351,7 @@ class StepManager
         string path = MainWindow.ExeLabel.Text.ToString();
         HashSet<string> downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int currentCount = 0;
-        int checkeSumCount = 0;
+        int checkSumCount = 0;
         int lastReportedPercent = -1;
 
         await Task.Run(() =>
@@ -359,7 +359,7 @@ class StepManager
             ReadAssetBundleListHexFile(path + "\\abh.hex", (Dictionary<string, string> dic) =>
             {
                 string defaultPath = path + res.text.Sys_AssetBundleAddPath;
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
                 var dic_enumerator = dic.GetEnumerator();
                 StringBuilder path2 = new StringBuilder();
                 while (dic_enumerator.MoveNext())
@@ -377,13 +377,13 @@ class StepManager
                     path2.Clear();
 
                     currentCount++;
-                    ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                    ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                 }
             });
 
             ReadFileListHexFile(path + "\\fh.hex", (string[] split, Dictionary<string, List<string>> dic) =>
             {
-                checkeSumCount += dic.Count;
+                checkSumCount += dic.Count;
                 StringBuilder path2 = new StringBuilder();
                 List<byte[]> dataList = new List<byte[]>();
                 List<string> valueList = dic.Keys.ToList();
@@ -457,12 +457,12 @@ class StepManager
                     path2.Clear();
 
                     currentCount++;
-                    ReportProgress(currentCount, checkeSumCount, ref lastReportedPercent);
+                    ReportProgress(currentCount, checkSumCount, ref lastReportedPercent);
                 }
             });
         });
 
-        ProcessFileHash(currentCount, checkeSumCount, downloadList.ToList());
+        ProcessFileHash(currentCount, checkSumCount, downloadList.ToList());
     }
     private void ReportProgress(int current, int total, ref int lastPercent)
     {
@@ -968,7 +968,7 @@ class StepManager
         }
     }
 
-    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float pathPer)
+    public void PatchComplete(bool downloadComplete, bool patchDone, float downPer, float patchPer)
     {
         if (downloadComplete && patchDone)
         {
@@ -982,7 +982,7 @@ class StepManager
         }
         else
         {
-            MainWindow.SetTotalBar(((downPer + pathPer) * 0.125f) + (((int)CurStep - 1) / (float)(int)TotalStep));
+            MainWindow.SetTotalBar(((downPer + patchPer) * 0.125f) + (((int)CurStep - 1) / (float)(int)TotalStep));
         }
     }
 

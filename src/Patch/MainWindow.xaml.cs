@@ -55,7 +55,7 @@ namespace Patch
             ImageResourceCache.Instance.Clear();
         }
 
-        StartButtonState _currentStartstate;
+        StartButtonState _currentStartState;
         ProgressCallback _progressCallback;
         DLL_MainDelegate DLL_Main;
         bool _shouldLaunchAfterCheck;
@@ -485,7 +485,7 @@ namespace Patch
         {
             // While an update is running (Update state with the button disabled), closing requires
             // confirmation. If another message is already open, the click is ignored.
-            if (_currentStartstate == StartButtonState.Update && !EnterButton.IsEnabled)
+            if (_currentStartState == StartButtonState.Update && !EnterButton.IsEnabled)
             {
                 if (_isShowingMessage)
                     return;
@@ -681,7 +681,7 @@ namespace Patch
 
         void SetStartButtonState(StartButtonState newState)
         {
-            _currentStartstate = newState;
+            _currentStartState = newState;
             // Index 0 is the normal image and 2 the disabled one. The hover image (1) is set only
             // by the mouse handlers.
             int index = EnterButton.IsEnabled ? 0 : 2;
@@ -702,7 +702,7 @@ namespace Patch
         void UpdateStartNoticePopupVisibility()
         {
             // The notice is open only in the GameStart state with an enabled button.
-            bool isVisible = _currentStartstate == StartButtonState.GameStart
+            bool isVisible = _currentStartState == StartButtonState.GameStart
                             && EnterButton.IsEnabled;
             StartNoticePopup.IsOpen = isVisible;
         }
@@ -732,7 +732,7 @@ namespace Patch
             if (commonResource == null)
                 return null;
 
-            switch(_currentStartstate)
+            switch(_currentStartState)
             {
                 case StartButtonState.Update:
                     switch(index)
@@ -797,7 +797,7 @@ namespace Patch
         }
         private async void Button_Click_Enter(object sender, RoutedEventArgs e)
         {
-            switch (_currentStartstate)
+            switch (_currentStartState)
             {
                 case StartButtonState.Update:
                     Logger.LogFile(
@@ -1068,9 +1068,9 @@ namespace Patch
         {
             try
             {
-                if (webVIewHost != null)
+                if (webViewHost != null)
                 {
-                    var webView = webVIewHost.Content as WebView2;
+                    var webView = webViewHost.Content as WebView2;
                     if (webView != null)
                     {
                         if (webView.CoreWebView2 != null)
@@ -1083,10 +1083,10 @@ namespace Patch
                         }
                         webView.Dispose();
                     }
-                    webVIewHost.Content = null;
-                    // Clearing webVIewHost makes any later StartWebView return at once. A second
+                    webViewHost.Content = null;
+                    // Clearing webViewHost makes any later StartWebView return at once. A second
                     // ReleaseWebView only runs the finally block.
-                    webVIewHost = null;
+                    webViewHost = null;
                 }
             }
             catch (Exception ex)
@@ -1110,7 +1110,7 @@ namespace Patch
         {
             // Skips when the host has been released or a web view already exists or is still
             // initializing.
-            if (webVIewHost == null || _webView != null)
+            if (webViewHost == null || _webView != null)
                 return;
 
             string runtimeVersion = null;
@@ -1162,7 +1162,7 @@ namespace Patch
                 // The control stays hidden until the DOM-ready message or NavigationCompleted,
                 // whichever arrives first, so a half-drawn page is never shown.
                 webView.Visibility = System.Windows.Visibility.Hidden;
-                webVIewHost.Content = webView;
+                webViewHost.Content = webView;
                 // _webView is set before the first await so that a second StartWebView call during
                 // initialization returns early instead of creating another control.
                 _webView = webView;
@@ -1197,7 +1197,7 @@ namespace Patch
 
                 // A URL requested before the control was ready takes precedence over the default
                 // from the text resources. It is then cleared so it is used once.
-                string uri = !string.IsNullOrEmpty(_pendingWebViewUrl) ? _pendingWebViewUrl : FreeStyleLauncher.res.text.Sys_WebVieweUri;
+                string uri = !string.IsNullOrEmpty(_pendingWebViewUrl) ? _pendingWebViewUrl : FreeStyleLauncher.res.text.Sys_WebViewUri;
                 webView.Source = new Uri(uri);
                 _pendingWebViewUrl = null;
             }
@@ -1213,8 +1213,8 @@ namespace Patch
         {
             try
             {
-                if (webVIewHost != null)
-                    webVIewHost.Content = null;
+                if (webViewHost != null)
+                    webViewHost.Content = null;
             }
             catch (Exception ex)
             {

@@ -256,9 +256,9 @@ namespace FreeStyleLauncher.res {
         /// <summary>
         ///   Looks up a localized string similar to https://www.example.com/launcher.
         /// </summary>
-        internal static string Sys_WebVieweUri {
+        internal static string Sys_WebViewUri {
             get {
-                return ResourceManager.GetString("Sys_WebVieweUri", resourceCulture);
+                return ResourceManager.GetString("Sys_WebViewUri", resourceCulture);
             }
         }
     }
