@@ -40,8 +40,8 @@ class NineSliceImage
 		// reference is set to null through ref.
 		BitmapSource bitmapSource = image.Source as BitmapSource;
 
-		int chipIndex = rootPanel.Children.IndexOf(image);
-		rootPanel.Children.RemoveAt(chipIndex);
+		int imageIndex = rootPanel.Children.IndexOf(image);
+		rootPanel.Children.RemoveAt(imageIndex);
 		image = null;
 
 		Grid nineSliceGrid = CalNineSlice(ref bitmapSource, ref lineArray, isFreeze);
@@ -53,7 +53,7 @@ class NineSliceImage
 			nineSliceGrid.Height = rootPanel.ActualHeight;
 		};
 
-		rootPanel.Children.Insert(chipIndex, nineSliceGrid);
+		rootPanel.Children.Insert(imageIndex, nineSliceGrid);
 
 		return nineSliceGrid;
 	}

@@ -55,11 +55,11 @@ public class OutlineText
 		Grid parentGrid = this.TextLabel.Parent as Grid;
 		parentGrid.Children.Add(Path);
 
-		int chipIndex = Grid.GetColumn(textLabel);
-		int chipIndex2 = Grid.GetRow(textLabel);
+		int column = Grid.GetColumn(textLabel);
+		int row = Grid.GetRow(textLabel);
 
-		Grid.SetColumn(this.Path, chipIndex);
-		Grid.SetRow(this.Path, chipIndex2);
+		Grid.SetColumn(this.Path, column);
+		Grid.SetRow(this.Path, row);
 
 		// The label keeps its place in layout but shows nothing, because the text now lives in
 		// Path.

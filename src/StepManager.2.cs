@@ -588,7 +588,7 @@ internal class StepManager
     {
         if (CurStep != Step.STEP_FINALCHECK)
             _finalCheckCycle = 0;
-        await Task.Delay(MismatchFileListCap);
+        await Task.Delay(10);
         MainWindow.SetStepLabel(FreeStyleLauncher.res.text.Status_FileChecking);
         CacheStringBuilder.Clear();
         CheckListFileExist();
@@ -1186,8 +1186,8 @@ internal class StepManager
                     this.Download.DownloadAsyncResource(downloadUrl, destinationPath, (fileLocalPath, down, total) =>//람다표현식을 이용함.
                     {
                         string fileName = System.IO.Path.GetFileNameWithoutExtension(fileLocalPath);
-                        if (fileName.Length > MismatchFileListCap)
-                            fileName = fileName.Substring(0, MismatchFileListCap) + "...";
+                        if (fileName.Length > 10)
+                            fileName = fileName.Substring(0, 10) + "...";
                         if (down < total)
                         {
                             float per = (float)curCount / count;
@@ -1333,8 +1333,8 @@ internal class StepManager
             this.Download.DownloadAsyncResource(downloadUrl, destinationPath, (fileLocalPath, down, total) =>
             {
                 string fileName = System.IO.Path.GetFileNameWithoutExtension(fileLocalPath);
-                if (fileName.Length > MismatchFileListCap)
-                    fileName = fileName.Substring(0, MismatchFileListCap) + "...";
+                if (fileName.Length > 10)
+                    fileName = fileName.Substring(0, 10) + "...";
                 if (down < total)
                 {
                     MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", (float)down / (float)total);
@@ -1372,8 +1372,8 @@ internal class StepManager
             this.Download.DownloadAsyncResource(downloadUrl, destinationPath, async (fileLocalPath, down, total) =>
             {
                 string fileName = System.IO.Path.GetFileNameWithoutExtension(fileLocalPath);
-                if (fileName.Length > MismatchFileListCap)
-                    fileName = fileName.Substring(0, MismatchFileListCap) + "...";
+                if (fileName.Length > 10)
+                    fileName = fileName.Substring(0, 10) + "...";
                 if (down < total)
                 {
                     MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", (float)down / (float)total);
@@ -1389,7 +1389,7 @@ internal class StepManager
                     return;
                 }
 
-                await Task.Delay(MismatchFileListCap);
+                await Task.Delay(10);
                 // 다운로드는 모두 미리 걸려 있으므로, 앞선 패치가 실패했으면 남은 패치는 적용하지 않는다.
                 if (IsStop) return;
                 MainWindow.SetStepLabel(FreeStyleLauncher.res.text.Status_ApplyingPatch);

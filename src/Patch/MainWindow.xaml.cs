@@ -559,18 +559,18 @@ namespace Patch
                 return;
             }
 
-            int onlyIndex = StepManager.Instance.SelectedServerIndex;
+            int selectedIndex = StepManager.Instance.SelectedServerIndex;
             // When the stored index is out of range, selection falls back to the first open
             // server. If no server is open, it falls back to entry 0 even though that button is
             // disabled.
-            if (onlyIndex < 0 || onlyIndex >= entries.Count)
+            if (selectedIndex < 0 || selectedIndex >= entries.Count)
             {
-                onlyIndex = 0;
+                selectedIndex = 0;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     if (entries[i].Open)
                     {
-                        onlyIndex = i;
+                        selectedIndex = i;
                         break;
                     }
                 }
@@ -599,13 +599,13 @@ namespace Patch
                     Margin = new Thickness(0, 9, 0, 0),
                     IsEnabled = s.Open,
                     Tag = s.Index,
-                    IsChecked = s.Index == onlyIndex,
+                    IsChecked = s.Index == selectedIndex,
                 };
                 radio.Checked += ServerRadioButton_Checked;
                 ServerListPanel.Children.Add(radio);
             }
 
-            StepManager.Instance.SelectedServerIndex = onlyIndex;
+            StepManager.Instance.SelectedServerIndex = selectedIndex;
             ServerListPanel.Visibility = System.Windows.Visibility.Visible;
         }
 
@@ -951,16 +951,15 @@ namespace Patch
             // The window flag and the ini value are inverted. Checked passes "2" as the last
             // launch argument but is saved as FullMode=0; unchecked passes "0" and saves
             // FullMode=2. LoadWindowModeFromOptionIni reads FullMode=0 back as checked.
-            int webMode = (WindowModeCheckBox.IsChecked ?? false) ? 2 : 0;
-            string webModeStr = (webMode == 2) ? "2" : "0";
-            SaveWindowModeToOptionIni(webMode);
+            int windowMode = (WindowModeCheckBox.IsChecked ?? false) ? 2 : 0;
+            SaveWindowModeToOptionIni(windowMode);
             // Argument order is client exe file, ip, port, domain, window flag, then optionally
             // user number and key, for example "Client.exe <ip> <port> <domain> 2 <userNo> <key>".
             string args = string.Join(" ",
                 launchServerInfo.Ip,
                 launchServerInfo.Port,
                 launchServerInfo.Domain,
-                webModeStr);
+                windowMode.ToString());
             args = file + " " + args;
             string safeLog = args;
 
