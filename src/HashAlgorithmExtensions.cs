@@ -46,7 +46,6 @@ public static class HashAlgorithmExtensions
     /// </summary>
     public static string MultiComputeHash(this HashAlgorithm hash, List<byte[]> fileByteArrayList)
     {
-        string fileHash = null;
         StringBuilder sb = new StringBuilder();
 
         fileByteArrayList.ForEach((fileByteArray) =>
@@ -59,10 +58,6 @@ public static class HashAlgorithmExtensions
         for (int i = 0; i < hashInBytes.Length; i++)
             sb.Append(hashInBytes[i].ToString("x2"));
 
-        fileHash = sb.ToString();
-        sb.Clear();
-        sb = null;
-
-        return fileHash;
+        return sb.ToString();
     }
 }

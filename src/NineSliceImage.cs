@@ -23,7 +23,7 @@ class NineSliceImage
 	{
 		BitmapImage bi = new BitmapImage();
 		bi.BeginInit();
-		bi.UriSource = new Uri(@imagePath, UriKind.RelativeOrAbsolute);
+		bi.UriSource = new Uri(imagePath, UriKind.RelativeOrAbsolute);
 		// OnLoad reads the whole image during EndInit, so the file is not kept open afterwards.
 		bi.CacheOption = BitmapCacheOption.OnLoad;
 		bi.EndInit();
@@ -82,7 +82,6 @@ class NineSliceImage
 		if(progressBar.Foreground != null)
 		{
 			BitmapSource bitmapSource = (progressBar.Foreground as ImageBrush).ImageSource as BitmapSource;
-			bitmapSource = (progressBar.Foreground as ImageBrush).ImageSource as BitmapSource;
 			progressBar.Foreground = null;
 			Grid foreNineSliceGrid = CalNineSlice(ref bitmapSource, ref lineArray, isFreeze);
 			VisualBrush visualBrush = new VisualBrush(foreNineSliceGrid);

@@ -507,7 +507,7 @@ internal class StepManager
     {
         try
         {
-            string programFolder = MainWindow.ExeLabel.Text.ToString();
+            string programFolder = MainWindow.ExeLabel.Text;
             if (string.IsNullOrEmpty(programFolder) || string.IsNullOrEmpty(Launcherini)) return;
 
             string localPath = Path.Combine(programFolder, Launcherini);
@@ -572,7 +572,7 @@ internal class StepManager
         CurStep = Step.STEP_INTEGRITYCHECK;
         IsSkipCheckHex = false;
         UseEssentialHex = false;
-        string fileDirectory = MainWindow.ExeLabel.Text.ToString();
+        string fileDirectory = MainWindow.ExeLabel.Text;
         string fh2File=CacheStringBuilder.AppendFormat("{0}\\fh2.hex", fileDirectory).ToString();
 
         if (File.Exists(fh2File))
@@ -656,7 +656,7 @@ internal class StepManager
 
     void CheckListFileExist()
     {
-        string fileDirectory = MainWindow.ExeLabel.Text.ToString();
+        string fileDirectory = MainWindow.ExeLabel.Text;
         MainWindow.SetStepLabel(CacheStringBuilder.Append("FileHexList download").ToString());
         CacheStringBuilder.Clear();
         string fileName = UseEssentialHex ? "efh.hex" : "fh2.hex";
@@ -679,7 +679,7 @@ internal class StepManager
 
     private async void CheckListHexFile()
     {
-        var path = MainWindow.ExeLabel.Text.ToString();
+        var path = MainWindow.ExeLabel.Text;
         string hexName = UseEssentialHex ? "efh.hex" : "fh2.hex";
         Logger.LogFile($"[FileCheck] START path={path} skipHex={IsSkipCheckHex} hex={hexName} essential={UseEssentialHex}", Logger.LogLevel.DevLog);
         var downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -875,10 +875,9 @@ internal class StepManager
 
     public void CompareVersion(List<string> downloadList, bool isSkipCheckHex)
     {
-        var fileDirectory = MainWindow.ExeLabel.Text.ToString();
+        var fileDirectory = MainWindow.ExeLabel.Text;
         Logger.LogFile($"[Flow] CompareVersion enter: downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}, skipHex={isSkipCheckHex}", Logger.LogLevel.DevLog);
 
-        CacheStringBuilder.ToString();
         CacheStringBuilder.Clear();
 
         if (!PatchDic.ContainsKey("FixDate"))
@@ -1135,7 +1134,7 @@ internal class StepManager
 
     private static string GetProcessExitCode(Process process)
     {
-        try { int code = process.ExitCode; return code.ToString(); }
+        try { return process.ExitCode.ToString(); }
         catch (Exception) { return "?"; }
     }
 
@@ -1150,7 +1149,7 @@ internal class StepManager
     private void ProcessingPatchList(PatchListData data, List<string> downloadList)
     {
         Logger.LogFile($"[Flow] ProcessingPatchList enter: data={(data == null ? "null" : "notnull")}, downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}", Logger.LogLevel.DevLog);
-        var fileDirectory = MainWindow.ExeLabel.Text.ToString();
+        var fileDirectory = MainWindow.ExeLabel.Text;
 
         string destinationPath= null;
         string downloadUrl = null;
@@ -1337,7 +1336,7 @@ internal class StepManager
                     fileName = fileName.Substring(0, 10) + "...";
                 if (down < total)
                 {
-                    MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", (float)down / (float)total);
+                    MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", down / total);
                 }
                 else
                 {
@@ -1376,11 +1375,11 @@ internal class StepManager
                     fileName = fileName.Substring(0, 10) + "...";
                 if (down < total)
                 {
-                    MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", (float)down / (float)total);
+                    MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", down / total);
                     return;
                 }
 
-                MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", (float)down / (float)total);
+                MainWindow.SettingStepBarState($"{fileName} {FreeStyleLauncher.res.text.Status_Download} : {down:0.#} MB/{total:0.#} MB", down / total);
 
                 if (!File.Exists(fileLocalPath))
                 {
@@ -1545,7 +1544,7 @@ internal class StepManager
 
     private void GameStartPreparation(Action onSuccess, Action onFailure)
     {
-        if (!LauncherDataStWriter.Write(MainWindow.ExeLabel.Text.ToString(), PatchDic))
+        if (!LauncherDataStWriter.Write(MainWindow.ExeLabel.Text, PatchDic))
         {
             LauncherLog.Write("GameStart", $"LauncherDataST.ini write FAILED");
             onFailure?.Invoke();

@@ -361,7 +361,7 @@ internal class StepManager
         IsSkipCheckHex = false;
 
         // 파일해시 파일정보 삭제
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         string newepath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
         File.Delete(newepath);
 
@@ -464,7 +464,7 @@ internal class StepManager
     {
         // Makes sure fh.hex and abh.hex exist in the client folder. Each pass fetches one missing
         // list from Full, fh.hex first, and then re-enters until both are present.
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         string newepath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
 
         bool isFileHexExist = File.Exists(newepath);
@@ -547,7 +547,7 @@ internal class StepManager
     // 3. 파일 리스트 확인 (2차 필터링)
     async private void CheckListHexFile()
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         Logger.LogFile($"[FileCheck] START path={path} skipHex={IsSkipCheckHex}", Logger.LogLevel.DevLog);
 
         // FS1 uses per-file hashes when fh2.hex is present. Otherwise abh.hex is checked file by
@@ -709,7 +709,7 @@ internal class StepManager
 
     private async void CheckListHexFile_FS1_PerFile()
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         Logger.LogFile($"[FileCheck] START(FS1 per-file) path={path} skipHex={IsSkipCheckHex}", Logger.LogLevel.DevLog);
 
         HashSet<string> downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -897,9 +897,8 @@ internal class StepManager
         // Reached after the version ini and after every hash check. With a matching FixDate, the
         // hash-check result (null meaning no check yet) goes straight to ProcessingPatchList.
         // Otherwise the delta manifest decides between a delta patch and a full download.
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         Logger.LogFile($"[Flow] CompareVersion enter: downloadList={(downloadList != null ? downloadList.Count.ToString() : "null")}, skipHex={isSkipCheckHex}", Logger.LogLevel.DevLog);
-        CacheStringBuilder.ToString();
         CacheStringBuilder.Clear();
         if (!PatchDic.ContainsKey("FixDate"))
         {
@@ -996,7 +995,7 @@ internal class StepManager
     private void ProcessingPatchList(PatchListData data, List<string> downloadList)
     {
         Logger.LogFile($"[Flow] ProcessingPatchList enter: data={(data == null ? "null" : "notnull")}, downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}", Logger.LogLevel.DevLog);
-        string path = MainWindow.ExeLabel.Text.ToString(); ;
+        string path = MainWindow.ExeLabel.Text;
         string newepath = null;
         string downloadPath = null;
 
@@ -1487,7 +1486,7 @@ internal class StepManager
         if (gameType == Patch.GameResourceManager.GameType.FS1)
         {
             MainWindow.SetStepLabel(res.text.Status_GameStartPreparation);
-            string clientRoot = MainWindow.ExeLabel.Text.ToString();
+            string clientRoot = MainWindow.ExeLabel.Text;
 
             Logger.LogFile("[Promote] GameStartPreparation background START", Logger.LogLevel.Info);
             // Copying runs on a worker thread, and the callbacks are posted back to the UI thread.

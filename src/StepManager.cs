@@ -241,7 +241,7 @@ class StepManager
     {
         CurStep = Step.STEP_INTEGRITYCHECK;
         IsSkipCheckHex = false;
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
 
         File.Delete(CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString());
         CacheStringBuilder.Clear();
@@ -290,7 +290,7 @@ class StepManager
 
     private void CheckListFileExist()
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         string fileLocalPath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
         bool isFH = File.Exists(fileLocalPath);
         CacheStringBuilder.Clear();
@@ -348,7 +348,7 @@ class StepManager
 
     private async void CheckListHexFile()
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         HashSet<string> downloadList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int currentCount = 0;
         int checkSumCount = 0;
@@ -578,8 +578,7 @@ class StepManager
 
     public void CompareVersion(List<string> downloadList, bool isSkipCheckHex)
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
-        CacheStringBuilder.ToString();
+        string path = MainWindow.ExeLabel.Text;
         CacheStringBuilder.Clear();
         Dictionary<string, string> fileInfo = FileInfoDics[GameInfoKey];
 
@@ -699,7 +698,7 @@ class StepManager
 
     private void ProcessingPatchList(PatchListData data, List<string> downloadList)
     {
-        string path = MainWindow.ExeLabel.Text.ToString();
+        string path = MainWindow.ExeLabel.Text;
         string localFilePath = null;
         string serverFilePath = null;
 

@@ -356,7 +356,7 @@ namespace Patch
 
         private string GetOptionIniPath()
         {
-            return System.IO.Path.Combine(ExeLabel.Text.ToString(), "option.ini");
+            return System.IO.Path.Combine(ExeLabel.Text, "option.ini");
         }
 
         private void LoadWindowModeFromOptionIni()
@@ -538,7 +538,7 @@ namespace Patch
             if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 return;
 
-            System.String selectedPath = dialog.SelectedPath;
+            string selectedPath = dialog.SelectedPath;
 
             if (string.Equals(selectedPath, ExeLabel.Text, StringComparison.OrdinalIgnoreCase))
                 return;
@@ -668,7 +668,7 @@ namespace Patch
                 label = FreeStyleLauncher.res.text.Status_ApplyingPatch;
             // A totalStep of 0 gives NaN or infinity, which SetStepBar ignores. For example,
             // curStep 3 of 8 gives 0.375, shown as 37%.
-            float ratio = (float)curStep / (float)totalStep;
+            float ratio = (float)curStep / totalStep;
             label += $" {(int)(ratio * 100)}%";
             SettingStepBarState(label, ratio);
         }
@@ -833,7 +833,6 @@ namespace Patch
 
         private void StepLoadingBar_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            double newValue = e.NewValue;
         }
 
         async Task HandleUpdateAsync()
@@ -887,7 +886,7 @@ namespace Patch
                 $"[Launch] LaunchGameProcess enter",
                 Logger.LogLevel.DevLog);
             LauncherLog.Write("GameStart", "LaunchGameProcess enter");
-            string filePath = ExeLabel.Text.ToString();
+            string filePath = ExeLabel.Text;
             var gameInfo = StepManager.Instance.GameResourceManager.GetCurrentResource();
             string file = gameInfo.ClientExeFile;
 
@@ -1042,9 +1041,7 @@ namespace Patch
                 // The two ANSI strings must stay allocated until DLL_Main returns, so they are
                 // freed only after the await, in finally. If the module failed to load, DLL_Main is
                 // null and the call throws inside the task.
-                int result = await Task.Run(() => DLL_Main(param));
-
-                return result;
+                return await Task.Run(() => DLL_Main(param));
             }
             catch (Exception exception)
             {
