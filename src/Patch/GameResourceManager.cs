@@ -102,7 +102,7 @@ namespace Patch
         }
 
         /// <summary>
-        /// 유일한 호출부는 LogUploader 의 숨겨진 접속 정보다. 그 값은 풀지 않기로 했으므로(DEVELOPERS.md)
+        /// 유일한 호출부는 LogUploader 의 숨겨진 접속 정보다. 그 값은 풀지 않으므로(README 의 Stand-ins)
         /// 빈 문자열을 돌려주고, LogUploader 는 업로드를 취소한다.
         /// </summary>
         public static string DecryptCommandLineParam(string value)
