@@ -362,17 +362,17 @@ internal class StepManager
 
         // 파일해시 파일정보 삭제
         string path = MainWindow.ExeLabel.Text;
-        string newepath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
-        File.Delete(newepath);
+        string hexPath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
+        File.Delete(hexPath);
 
         CacheStringBuilder.Clear();
-        newepath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
-        File.Delete(newepath);
+        hexPath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
+        File.Delete(hexPath);
 
         CacheStringBuilder.Clear();
-        newepath = CacheStringBuilder.AppendFormat("{0}\\fh2.hex", path).ToString();
-        if (File.Exists(newepath))
-            File.Delete(newepath);
+        hexPath = CacheStringBuilder.AppendFormat("{0}\\fh2.hex", path).ToString();
+        if (File.Exists(hexPath))
+            File.Delete(hexPath);
 
         // 패치 정보 저장
         CacheStringBuilder.Clear();
@@ -465,13 +465,13 @@ internal class StepManager
         // Makes sure fh.hex and abh.hex exist in the client folder. Each pass fetches one missing
         // list from Full, fh.hex first, and then re-enters until both are present.
         string path = MainWindow.ExeLabel.Text;
-        string newepath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
+        string hexPath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
 
-        bool isFileHexExist = File.Exists(newepath);
+        bool isFileHexExist = File.Exists(hexPath);
 
         CacheStringBuilder.Clear();
-        newepath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
-        bool isAbhExist = File.Exists(newepath);
+        hexPath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
+        bool isAbhExist = File.Exists(hexPath);
 
         CacheStringBuilder.Clear();
         if(isFileHexExist && isAbhExist)
@@ -498,12 +498,12 @@ internal class StepManager
                 MainWindow.SetStepLabel(CacheStringBuilder.Append("FileHexList download").ToString());
                 CacheStringBuilder.Clear();
 
-                newepath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
+                hexPath = CacheStringBuilder.AppendFormat("{0}\\fh.hex", path).ToString();
                 CacheStringBuilder.Clear();
                 string downloadPath = CacheStringBuilder.AppendFormat("{0}\\Full\\fh.hex", PatchDic["HTTPPATH_PATCH"]).ToString();
                 CacheStringBuilder.Clear();
 
-                Download.DownloadAsyncResource(downloadPath, newepath, (fileLocalPath, down, total) =>
+                Download.DownloadAsyncResource(downloadPath, hexPath, (fileLocalPath, down, total) =>
                 {
                     if (down >= total)
                     {
@@ -522,12 +522,12 @@ internal class StepManager
                 MainWindow.SetStepLabel(CacheStringBuilder.Append("AB_HexList download").ToString());
                 CacheStringBuilder.Clear();
 
-                newepath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
+                hexPath = CacheStringBuilder.AppendFormat("{0}\\abh.hex", path).ToString();
                 CacheStringBuilder.Clear();
                 string downloadPath = CacheStringBuilder.AppendFormat("{0}\\Full\\abh.hex", PatchDic["HTTPPATH_PATCH"]).ToString();
                 CacheStringBuilder.Clear();
 
-                Download.DownloadAsyncResource(downloadPath, newepath, (fileLocalPath, down, total) =>
+                Download.DownloadAsyncResource(downloadPath, hexPath, (fileLocalPath, down, total) =>
                 {
                     if (down >= total)
                     {
@@ -875,7 +875,7 @@ internal class StepManager
             MainWindow.SetStepLabel(CacheStringBuilder.AppendFormat("{0} {1}/{2}", res.text.Label_FileCheck, currentCount, totalCount).ToString());
             CacheStringBuilder.Clear();
             MainWindow.SetStepBar(1);
-            MainWindow.SetTotalBar((float)(int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((float)CurStep / (float)TotalStep);
 
             int mismatchCount = downloadList?.Count ?? 0;
             Logger.LogFile($"[FileCheck] DONE total={totalCount} mismatch={mismatchCount} result={(mismatchCount == 0 ? "SUCCESS" : "FAIL")}", Logger.LogLevel.Info);
@@ -996,7 +996,7 @@ internal class StepManager
     {
         Logger.LogFile($"[Flow] ProcessingPatchList enter: data={(data == null ? "null" : "notnull")}, downloadList={(downloadList == null ? "null" : downloadList.Count.ToString())}", Logger.LogLevel.DevLog);
         string path = MainWindow.ExeLabel.Text;
-        string newepath = null;
+        string hexPath = null;
         string downloadPath = null;
 
         //////////////////////전체 다운로드
@@ -1027,7 +1027,7 @@ internal class StepManager
                 if (count > 0)
                 {
                     MainWindow.SetStepLabel(res.text.Status_Downloading);
-                    MainWindow.SetTotalBar((float)(int)CurStep / (float)(int)TotalStep);
+                    MainWindow.SetTotalBar((float)CurStep / (float)TotalStep);
 
                     CurStep = Step.STEP_DOWNLOAD;
                     curCount = 0;
@@ -1039,12 +1039,12 @@ internal class StepManager
                     // the last per-file scan.
                     for (int j = 0; j < count; j++)
                     {
-                        newepath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, downloadList[j]).ToString();
+                        hexPath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, downloadList[j]).ToString();
                         CacheStringBuilder.Clear();
                         downloadPath = CacheStringBuilder.AppendFormat("{0}\\Full\\{1}", PatchDic["HTTPPATH_PATCH"], downloadList[j]).ToString();
                         CacheStringBuilder.Clear();
 
-                        Download.DownloadAsyncResource(downloadPath, newepath, (fileLocalPath, down, total) =>
+                        Download.DownloadAsyncResource(downloadPath, hexPath, (fileLocalPath, down, total) =>
                         {
                             string showName = Path.GetFileNameWithoutExtension(fileLocalPath);
                             if (showName.Length > 10)
@@ -1103,7 +1103,7 @@ internal class StepManager
         }
         else
         {
-            MainWindow.SetTotalBar((float)(int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((float)CurStep / (float)TotalStep);
             CurStep = Step.STEP_INTEGRITYCHECK;
 
             var contents = data.Contents;
@@ -1142,13 +1142,13 @@ internal class StepManager
 
                                 for (int j = 0; j < list.Length;)
                                 {
-                                    newepath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, list[j]).ToString();
+                                    hexPath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, list[j]).ToString();
                                     CacheStringBuilder.Clear();
                                     // Delete entries outside the client folder are skipped without
                                     // an error, unlike new and patch entries, which end the run.
-                                    if (IsInsideFolder(path, list[j]) && File.Exists(newepath))
+                                    if (IsInsideFolder(path, list[j]) && File.Exists(hexPath))
                                     {
-                                        File.Delete(newepath);
+                                        File.Delete(hexPath);
                                     }
 
                                     j = j + 1;
@@ -1201,12 +1201,12 @@ internal class StepManager
                 nList = null;
                 for (int j = 0; j < downloadTotalCount; j++)
                 {
-                    newepath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, downloadList[j]).ToString();
+                    hexPath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, downloadList[j]).ToString();
                     CacheStringBuilder.Clear();
                     downloadPath = CacheStringBuilder.AppendFormat("{0}\\Full\\{1}", PatchDic["HTTPPATH_PATCH"], downloadList[j]).ToString();
                     CacheStringBuilder.Clear();
 
-                    Download.DownloadAsyncResource(downloadPath, newepath, (fileLocalPath, down, total) =>
+                    Download.DownloadAsyncResource(downloadPath, hexPath, (fileLocalPath, down, total) =>
                     {
                         string showName = Path.GetFileNameWithoutExtension(fileLocalPath);
                         if (showName.Length > 10)
@@ -1247,12 +1247,12 @@ internal class StepManager
                 for (int j = 0; j < patchTotalCount; j++)
                 {
                     if (IsStop) break;
-                    newepath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, pList[j]).ToString();
+                    hexPath = CacheStringBuilder.AppendFormat("{0}\\{1}", path, pList[j]).ToString();
                     CacheStringBuilder.Clear();
                     downloadPath = CacheStringBuilder.AppendFormat("{0}\\Delta\\{1}\\{2}", PatchDic["HTTPPATH_PATCH"], deltaPatchPath, pList[j]).ToString();
                     CacheStringBuilder.Clear();
 
-                    Download.DownloadAsyncResource(downloadPath, newepath, async (fileLocalPath, down, total) =>
+                    Download.DownloadAsyncResource(downloadPath, hexPath, async (fileLocalPath, down, total) =>
                     {
                         string showName = Path.GetFileNameWithoutExtension(fileLocalPath);
                         if (showName.Length > 10)
@@ -1329,7 +1329,7 @@ internal class StepManager
         {
             Logger.LogFile("[Retry] PatchComplete: all done → ApplyPatchedFixDate, CheckHash", Logger.LogLevel.Info);
             ApplyPatchedFixDate();
-            MainWindow.SetTotalBar((float)(int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((float)CurStep / (float)TotalStep);
             // Because CurStep is STEP_DOWNLOAD here and not STEP_FINALCHECK, the FS1 per-file
             // check that follows rescans the whole list instead of only the last mismatches.
             CurStep = Step.STEP_DOWNLOAD;
@@ -1340,7 +1340,7 @@ internal class StepManager
             // Download and patch share one step's quarter of the total bar, since (downPer +
             // patchPer) * 0.125 is at most 0.25. Example: downloads at 0.5 and patches at 1.0 add
             // 0.1875 to the step base.
-            MainWindow.SetTotalBar((downPer + patchPer) * 0.125f + ((int)CurStep - 1) / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((downPer + patchPer) * 0.125f + ((int)CurStep - 1) / (float)TotalStep);
         }
 
     }

@@ -482,7 +482,7 @@ class StepManager
         float progress = (float)current / total;
         MainWindow.SetStepLabel($"{res.text.Label_FileCheck} {current}/{total}");
         MainWindow.SetStepBar(progress);
-        MainWindow.SetTotalBar(progress * 0.25f + (((int)CurStep - 1) / (float)(int)TotalStep));
+        MainWindow.SetTotalBar(progress * 0.25f + (((int)CurStep - 1) / (float)TotalStep));
     }
 
     public void ReadFileListHexFile(string rootPath, Action<string[], Dictionary<string, List<string>>> action)
@@ -561,7 +561,7 @@ class StepManager
             MainWindow.SetStepLabel(CacheStringBuilder.AppendFormat("{0} {1}/{2}", res.text.Label_FileCheck, currentCount, totalCount).ToString());
             CacheStringBuilder.Clear();
             MainWindow.SetStepBar(1);
-            MainWindow.SetTotalBar((int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((int)CurStep / (float)TotalStep);
             CompareVersion(downloadList, false);
         }
         else
@@ -569,7 +569,7 @@ class StepManager
             MainWindow.SetStepLabel(CacheStringBuilder.AppendFormat("{0} {1}/{2}", res.text.Label_FileCheck, currentCount, totalCount).ToString());
             CacheStringBuilder.Clear();
             MainWindow.SetStepBar(barValue);
-            MainWindow.SetTotalBar(barValue * 0.25f + (((int)CurStep - 1) / (float)(int)TotalStep));
+            MainWindow.SetTotalBar(barValue * 0.25f + (((int)CurStep - 1) / (float)TotalStep));
         }
     }
 
@@ -723,7 +723,7 @@ class StepManager
             if (totalCount > 0)
             {
                 MainWindow.SetStepLabel(res.text.Status_Downloading);
-                MainWindow.SetTotalBar((int)CurStep / (float)(int)TotalStep);
+                MainWindow.SetTotalBar((int)CurStep / (float)TotalStep);
 
                 CurStep = Step.STEP_DOWNLOAD;
                 curCount = 0;
@@ -743,7 +743,7 @@ class StepManager
                         if (down < total)
                         {
                             MainWindow.SettingStepBarState(string.Format("{0} {1} : {2:0.#} MB/{3:0.#} MB", fileName, res.text.Status_Download, down, total), stepValue);
-                            MainWindow.SetTotalBar((stepValue * 0.25f) + (((int)CurStep - 1) / (float)(int)TotalStep));
+                            MainWindow.SetTotalBar((stepValue * 0.25f) + (((int)CurStep - 1) / (float)TotalStep));
                         }
                         else
                         {
@@ -755,13 +755,13 @@ class StepManager
                             curCount++;
 
                             MainWindow.SettingStepBarState(string.Format("{0} {1} : {2:0.#} MB/{3:0.#} MB", fileName, res.text.Status_Download, down, total), stepValue);
-                            MainWindow.SetTotalBar((stepValue * 0.25f) + (((int)CurStep - 1) / (float)(int)TotalStep));
+                            MainWindow.SetTotalBar((stepValue * 0.25f) + (((int)CurStep - 1) / (float)TotalStep));
 
                             if (totalCount == curCount)
                             {
-                                var vam = FileInfoDics[GameInfoKey];
+                                var gameInfo = FileInfoDics[GameInfoKey];
                                 string newFixDate = LauncherDic["FixDate"];
-                                vam["FixDate"] = newFixDate;
+                                gameInfo["FixDate"] = newFixDate;
 
                                 CurStep = Step.STEP_FINALCHECK;
                                 CheckHash();
@@ -802,7 +802,7 @@ class StepManager
         else
         {
             // 패치 진행 중...
-            MainWindow.SetTotalBar((int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((int)CurStep / (float)TotalStep);
             CurStep = Step.STEP_INTEGRITYCHECK;
             string deletePatches = data.Contents;
 
@@ -971,17 +971,17 @@ class StepManager
     {
         if (downloadComplete && patchDone)
         {
-            var vam = FileInfoDics[GameInfoKey];
+            var gameInfo = FileInfoDics[GameInfoKey];
             string newFixDate = LauncherDic["FixDate"];
-            vam["FixDate"] = newFixDate;
+            gameInfo["FixDate"] = newFixDate;
 
-            MainWindow.SetTotalBar((int)CurStep / (float)(int)TotalStep);
+            MainWindow.SetTotalBar((int)CurStep / (float)TotalStep);
             CurStep = Step.STEP_DOWNLOAD;
             CheckHash();
         }
         else
         {
-            MainWindow.SetTotalBar(((downPer + patchPer) * 0.125f) + (((int)CurStep - 1) / (float)(int)TotalStep));
+            MainWindow.SetTotalBar(((downPer + patchPer) * 0.125f) + (((int)CurStep - 1) / (float)TotalStep));
         }
     }
 
