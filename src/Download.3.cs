@@ -10,15 +10,15 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// HttpClient(static) 기반 다운로드 서비스.
 ///
-/// INV-D1 : DownloadAsync* — HttpCompletionOption.ResponseHeadersRead + 81920 버퍼 + 콜백 함수 (진행률)
-/// INV-D3 : SharedHttpClient — 프로세스당 single static 인스턴스(Dispose 금지)
+/// DownloadAsync* — HttpCompletionOption.ResponseHeadersRead + 81920 버퍼 + 콜백 함수 (진행률)
+/// SharedHttpClient — 프로세스당 single static 인스턴스(Dispose 금지)
 /// </summary>
 internal class Download
 {
     //=========================================
     // 정적 Members
     //=========================================
-    // INV-D3: static HttpClient는 프로세스당 1개.
+    // static HttpClient는 프로세스당 1개.
     private static readonly HttpClient SharedHttpClient = new HttpClient
     {
         Timeout = TimeSpan.FromMinutes(15)
@@ -39,7 +39,7 @@ internal class Download
 
     /// <summary>
     /// CDN URL 설정. File.Exists/CreateDirectory/WriteAllBytes(OS 파일 I/O) 호출 없음.
-    /// [INV-G1 보존] OS 경로 생성은 EnsureDirectoryExists 호출 시점까지 지연된다(다운로드/쓰기 시점).
+    /// OS 경로 생성은 EnsureDirectoryExists 호출 시점까지 지연된다(다운로드/쓰기 시점).
     /// </summary>
     public Download(string path) 
     {
@@ -57,7 +57,7 @@ internal class Download
     public async void TestDownloadAsyncFile(Action completeAction)
     {
         EnsureDirectoryExists("C:\\WPF\\Patch\\Patch\\bin\\x64\\Debug\\plist\\itemshop.xlsx");
-        //INV-G1: Download 생성 시 OS 파일 I/O 없음 — 다운로드 시점에 경로를 보장.
+        // Download 생성 시 OS 파일 I/O 없음 — 다운로드 시점에 경로를 보장.
         var request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:8000/vlist");
         request.Headers.Add("C_Length", "0");
 
@@ -79,7 +79,7 @@ internal class Download
     /// </summary>
     public void SendVersion(string version, Action<PatchListData> completeAction)
     {
-        //INV-D1: 이 메서드는 ResponseContentRead(기본) + 콜백 패턴 — ResponseHeadersRead 스트리밍 아님.
+        // 이 메서드는 ResponseContentRead(기본) + 콜백 패턴 — ResponseHeadersRead 스트리밍 아님.
         string url = string.Format(Web, "VersionCheck");
         RequestPostAsyncPacket(url, "version: " + version, (returnData, buffer) =>
         {
@@ -119,7 +119,7 @@ internal class Download
     public void DownloadAsyncResource(string pathURL, string localPath, Action<string, float, float> completeAction)
     {
         EnsureDirectoryExists(localPath);
-        //INV-G1: 다운로드 시점에 로컬 폴더 보장.
+        // 다운로드 시점에 로컬 폴더 보장.
         DownloadAsyncFile(string.Format(CDN, pathURL), localPath, completeAction);
     }
 
@@ -128,12 +128,12 @@ internal class Download
     {
         EnsureDirectoryExists(localPath);
         string fullUrl = string.Format(CDN, pathURL);
-        //INV-D3: 동일 static SharedHttpClient 사용.
+        // 동일 static SharedHttpClient 사용.
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
         {
             try
             {
-                //INV-D1 패턴: ResponseHeadersRead + 81920 버퍼 + 로컬 파일 저장.
+                // ResponseHeadersRead + 81920 버퍼 + 로컬 파일 저장.
                 using (var response = await SharedHttpClient.GetAsync(fullUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token))
                 {
                     response.EnsureSuccessStatusCode();
@@ -175,7 +175,7 @@ internal class Download
     /// </summary>
     private async void DownloadAsyncFile(string pathURL, string localPath, Action<string, float, float> completeAction)
     {
-        //INV-D4: forever loop 금지 — 5회 이후 ExitProcess.
+        // forever loop 금지 — 5회 이후 ExitProcess.
         int retryCount = 0;
         while (retryCount < maxRetries)
         {
@@ -184,7 +184,7 @@ internal class Download
             {
                 await Semaphore.WaitAsync();
                 semaphoreAcquired = true;
-                //INV-D1: 81920 버퍼 + ResponseHeadersRead 스트리밍 처리
+                // 81920 버퍼 + ResponseHeadersRead 스트리밍 처리
                 using (var response = await SharedHttpClient.GetAsync(pathURL, HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();
@@ -343,7 +343,7 @@ internal class Download
             {
                 await Semaphore.WaitAsync();
                 semaphoreAcquired = true;
-                //INV-D3: static SharedHttpClient.
+                // static SharedHttpClient.
                 using (var response = await SharedHttpClient.GetAsync(pathURL, HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();
@@ -407,7 +407,7 @@ internal class Download
             {
                 await Semaphore.WaitAsync();
                 semaphoreAcquired = true;
-                //INV-D3: static SharedHttpClient.
+                // static SharedHttpClient.
                 using (var content = new StringContent(data, System.Text.Encoding.UTF8))
                 using (var response = await SharedHttpClient.PostAsync(pathURL, content))
                 {
